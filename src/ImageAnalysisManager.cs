@@ -758,7 +758,7 @@ namespace Rendario.Applications.Perseus.AnalysisManager
         }
 
         /// <summary>
-        /// Unsubscribes only from the project watcher. Analyzers are disposed but not removed from
+        /// Unsubscribes only from the project watcher and the project service. Analyzers are disposed but not removed from
         /// the dictionary, and no AnalyzersChanged is raised.
         /// </summary>
         protected virtual void Dispose(bool disposing)
@@ -772,6 +772,7 @@ namespace Rendario.Applications.Perseus.AnalysisManager
                         projectWatcher.LayerAdded -= projectWatcher_LayerAdded;
                         projectWatcher.LayerRemoved -= projectWatcher_LayerRemoved;
                         projectWatcher.ProjectChanged -= projectWatcher_ProjectChanged;
+                        projectService.CurrentProjectChanging -= ProjectManager_CurrentProjectChanging;
 
                         //remove analyzers (dispose and remove)
                         foreach (var analyzers in imageAnalyzers.Values)
