@@ -146,6 +146,9 @@ namespace Maps.Common.ImageAnalysis
 
         public event EventHandler<HistogramChangeEventArgs> HistogramChanged;
 
+        /// <summary>
+        /// Starts from an empty tile set, so the histogram is emptied too.
+        /// </summary>
         public void Initialize(Histogram histogram)
         {
             Histogram = histogram;
