@@ -758,8 +758,9 @@ namespace Rendario.Applications.Perseus.AnalysisManager
         }
 
         /// <summary>
-        /// Unsubscribes only from the project watcher and the project service. Analyzers are disposed but not removed from
-        /// the dictionary, and no AnalyzersChanged is raised.
+        /// Unsubscribes from the project watcher, the project service and the current project's
+        /// tile layers. Analyzers are disposed but not removed from the dictionary, and no
+        /// AnalyzersChanged is raised.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -773,6 +774,13 @@ namespace Rendario.Applications.Perseus.AnalysisManager
                         projectWatcher.LayerRemoved -= projectWatcher_LayerRemoved;
                         projectWatcher.ProjectChanged -= projectWatcher_ProjectChanged;
                         projectService.CurrentProjectChanging -= ProjectManager_CurrentProjectChanging;
+                        if (projectService.CurrentProject != null)
+                        {
+                            foreach (var layer in projectService.CurrentProject.LayerGroups)
+                            {
+                                UnsubscribeFromLayer(layer);
+                            }
+                        }
 
                         //remove analyzers (dispose and remove)
                         foreach (var analyzers in imageAnalyzers.Values)
@@ -786,6 +794,31 @@ namespace Rendario.Applications.Perseus.AnalysisManager
                 }
 
                 disposed = true;
+            }
+        }
+
+        private void UnsubscribeFromLayer(ILayer layer)
+        {
+            if (layer is TileLayer)
+            {
+                TileLayer tileLayer = layer as TileLayer;
+
+                tileLayer.LayerReset -= TileLayer_LayerReset;
+                tileLayer.Resized -= TileLayer_Resized;
+                tileLayer.ResizeBegin -= TileLayer_ResizeBegin;
+                tileLayer.ResizeFinished -= TileLayer_ResizeFinished;
+                tileLayer.TileMoved -= TileLayer_TileMoved;
+                tileLayer.TileImageChanged -= TileLayer_TileImageChanged;
+                tileLayer.TileImageRenamed -= TileLayer_TileImageRenamed;
+                tileLayer.PropertyChanged -= TileLayer_PropertyChanged;
+                tileLayer.ChannelsChanged -= TileLayer_ChannelsChanged;
+            }
+            if (layer is ILayerGroup)
+            {
+                foreach (var subLayer in (layer as ILayerGroup).Layers)
+                {
+                    UnsubscribeFromLayer(subLayer);
+                }
             }
         }
         #endregion

@@ -220,6 +220,8 @@ namespace Rendario.Applications.Perseus.AnalysisManager.Tests
             manager.Dispose();
             announced.Clear();
             calculator.Reset();
+            layer.SetTileImage(0, 0, 0, 0, 0, WriteTile("after.tif", 16, 100));
+            Assert.Equal(0, calculator.Histogram.GetPixelMin(0));
             projectManager.AddLayer(group, NewLayer());
             projectManager.RemoveLayer(group, layer);
             projectManager.OpenProject(new PerseusProject(folder, new LayerGroup(NewLayer())));
