@@ -38,7 +38,7 @@ namespace Rendario.Applications.Perseus.AnalysisManager
 
             imageAnalyzers = new Dictionary<Guid, List<IImageAnalyzer>>();
 
-            histogramSettings = Maps.Common.Services.MapsServices.GetService<IConfigurationService>().GetSettings<IHistogramSettings>();
+            histogramSettings = MapsServices.GetService<IConfigurationService>().GetSettings<IHistogramSettings>();
 
             lock (globalLock)
             {
@@ -182,7 +182,7 @@ namespace Rendario.Applications.Perseus.AnalysisManager
                     // Update calculated pixel min max if "Auto CB" is enabled
                     if (tileLayer.AutoCBCorrection)
                     {
-                        var histogram = ((TileSetHistogramCalculator)sender).Histogram;
+                        var histogram = histogramCalculator.Histogram;
 
                         // First() throws if the layer has no channel with this guid; the handler
                         // has no try/catch, so that exception reaches whoever raised
@@ -212,17 +212,19 @@ namespace Rendario.Applications.Perseus.AnalysisManager
             {
                 if (layer is TileLayer)
                 {
-                    (layer as TileLayer).LayerReset -= TileLayer_LayerReset;
-                    (layer as TileLayer).Resized -= TileLayer_Resized;
-                    (layer as TileLayer).ResizeBegin -= TileLayer_ResizeBegin;
-                    (layer as TileLayer).ResizeFinished -= TileLayer_ResizeFinished;
-                    (layer as TileLayer).TileMoved -= TileLayer_TileMoved;
-                    (layer as TileLayer).TileImageChanged -= TileLayer_TileImageChanged;
-                    (layer as TileLayer).TileImageRenamed -= TileLayer_TileImageRenamed;
-                    (layer as TileLayer).PropertyChanged -= TileLayer_PropertyChanged;
-                    (layer as TileLayer).ChannelsChanged -= TileLayer_ChannelsChanged;
+                    TileLayer tileLayer = layer as TileLayer;
 
-                    foreach (ChannelDefinition channel in (layer as TileLayer).ChannelDefinitions)
+                    tileLayer.LayerReset -= TileLayer_LayerReset;
+                    tileLayer.Resized -= TileLayer_Resized;
+                    tileLayer.ResizeBegin -= TileLayer_ResizeBegin;
+                    tileLayer.ResizeFinished -= TileLayer_ResizeFinished;
+                    tileLayer.TileMoved -= TileLayer_TileMoved;
+                    tileLayer.TileImageChanged -= TileLayer_TileImageChanged;
+                    tileLayer.TileImageRenamed -= TileLayer_TileImageRenamed;
+                    tileLayer.PropertyChanged -= TileLayer_PropertyChanged;
+                    tileLayer.ChannelsChanged -= TileLayer_ChannelsChanged;
+
+                    foreach (ChannelDefinition channel in tileLayer.ChannelDefinitions)
                     {
                         //remove analyzers (dispose and remove)
                         var key = channel.Guid;
