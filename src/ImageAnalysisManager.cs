@@ -433,8 +433,6 @@ namespace Rendario.Applications.Perseus.AnalysisManager
                     (analyzer as ITileSetImageAnalyzer).TileImageChanged(e.Column, e.Row,
                         oldTileName, newTileName, e.OldSubRect, e.NewSubRect);
                 }
-
-                return;
             }
             catch (Exception ex)
             {
@@ -480,8 +478,6 @@ namespace Rendario.Applications.Perseus.AnalysisManager
                     (analyzer as ITileSetImageAnalyzer).TileImageRenamed(e.Column, e.Row,
                         oldTileName, newTileName);
                 }
-
-                return;
             }
             catch (Exception ex)
             {
