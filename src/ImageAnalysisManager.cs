@@ -617,7 +617,7 @@ namespace Rendario.Applications.Perseus.AnalysisManager
             
         }
 
-        #region IAnalysis implementation
+        #region IImageAnalysisManager implementation
         /// <summary>
         /// Returns a new list copied under the lock, so callers may iterate it while analyzers are
         /// being added or removed. Layer-keyed analyzers come first, then each channel's in channel
@@ -780,7 +780,7 @@ namespace Rendario.Applications.Perseus.AnalysisManager
                             }
                         }
 
-                        //remove analyzers (dispose and remove)
+                        //dispose analyzers
                         foreach (var analyzers in imageAnalyzers.Values)
                         {
                             foreach (var analyzer in analyzers)
