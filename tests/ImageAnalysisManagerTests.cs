@@ -83,6 +83,7 @@ namespace Rendario.Applications.Perseus.AnalysisManager.Tests
 
             projectManager.RemoveLayer(group, layer);
             projectManager.RemoveLayer(group, nestedGroup);
+            layer.ChannelDefinitions.Add(new ChannelDefinition("after removal"));
             Assert.Empty(manager.GetAnalyzers(layer));
             Assert.Empty(manager.GetAnalyzers(nested));
         }
