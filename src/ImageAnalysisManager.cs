@@ -214,15 +214,7 @@ namespace Rendario.Applications.Perseus.AnalysisManager
                 {
                     TileLayer tileLayer = layer as TileLayer;
 
-                    tileLayer.LayerReset -= TileLayer_LayerReset;
-                    tileLayer.Resized -= TileLayer_Resized;
-                    tileLayer.ResizeBegin -= TileLayer_ResizeBegin;
-                    tileLayer.ResizeFinished -= TileLayer_ResizeFinished;
-                    tileLayer.TileMoved -= TileLayer_TileMoved;
-                    tileLayer.TileImageChanged -= TileLayer_TileImageChanged;
-                    tileLayer.TileImageRenamed -= TileLayer_TileImageRenamed;
-                    tileLayer.PropertyChanged -= TileLayer_PropertyChanged;
-                    tileLayer.ChannelsChanged -= TileLayer_ChannelsChanged;
+                    UnsubscribeFromLayer(tileLayer);
 
                     foreach (ChannelDefinition channel in tileLayer.ChannelDefinitions)
                     {
